@@ -69,7 +69,7 @@ namespace ReferToCompendium
 
         /// <summary>
         /// Called before the dialog refills, so the old layout is undone and the refill sees the
-        /// original list.
+        /// original list; the layout is applied again the next frame.
         /// </summary>
         internal static void BeforeFill(TextsDialog dialog)
         {
@@ -77,6 +77,7 @@ namespace ReferToCompendium
             if (controller != null)
             {
                 controller.ReleaseRows(false);
+                Schedule(dialog);
             }
         }
 
@@ -668,6 +669,12 @@ namespace ReferToCompendium
             else if (_collapsedHeader != null)
             {
                 texts.Remove(_collapsedHeader);
+            }
+
+            if (!restoreLayout && _selection != null && texts.Contains(_selection))
+            {
+                // The refill keeps the selected index, so it must count in the restored order.
+                SelectionIndex(_dialog) = texts.IndexOf(_selection);
             }
 
             ClearDecorations();

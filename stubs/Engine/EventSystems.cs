@@ -73,16 +73,17 @@ namespace UnityEngine.EventSystems
             return data;
         }
 
+        /// <summary>The first move begins the drag where the press was, then drags to the new position.</summary>
         public static void Move(PointerEventData data, Vector2 position)
         {
-            data.position = position;
-            if (data.pointerDrag == null)
-                return;
-            if (!data.dragging)
+            if (data.pointerDrag != null && !data.dragging)
             {
                 Execute<IBeginDragHandler>(data.pointerDrag, handler => handler.OnBeginDrag(data));
                 data.dragging = true;
             }
+            data.position = position;
+            if (data.pointerDrag == null)
+                return;
             if (data.pointerPress != data.pointerDrag)
             {
                 data.eligibleForClick = false;
