@@ -49,6 +49,7 @@ internal sealed class GameScene : IDisposable
         Localization.AddWord("inventory_stats", "Stats");
         Canvas = new GameObject("Canvas", typeof(RectTransform), typeof(Canvas)).GetComponent<Canvas>();
         Player = new GameObject("Player").AddComponent<Player>();
+        new GameObject("TextViewer").AddComponent<TextViewer>();
         Chat = Place<Chat>("Chat");
         Hud = Place<Hud>("Hud");
         Inventory = Place<InventoryGui>("InventoryGui");
