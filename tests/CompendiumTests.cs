@@ -20,6 +20,15 @@ public class CompendiumTests
         return scene;
     }
 
+    /// <summary>Fifteen titles: more than the viewport shows, so the list scrolls.</summary>
+    private static GameScene OpenLongList()
+    {
+        var scene = new GameScene();
+        scene.Learn(Enumerable.Range(1, 12).Select(i => "Title " + i).ToArray());
+        scene.OpenCompendium();
+        return scene;
+    }
+
     private static bool Selected(GameObject row) => Utils.FindChild(row.transform, "selected").gameObject.activeSelf;
 
     private static GameObject Header(GameScene scene) => scene.Rows.Single(row => row.name == "ReferToCompendium.CollapsedGroup");
@@ -53,9 +62,7 @@ public class CompendiumTests
     [Fact]
     public void Drag_shows_its_visuals_holds_off_snapping_and_drops_within_the_section()
     {
-        using var scene = new GameScene();
-        scene.Learn(Enumerable.Range(1, 12).Select(i => "Title " + i).ToArray());
-        scene.OpenCompendium();
+        using var scene = OpenLongList();
         RectTransform content = scene.Dialog.m_listRoot;
 
         PointerEventData data = scene.DragStart(1, 3);
@@ -75,9 +82,7 @@ public class CompendiumTests
     [Fact]
     public void Drag_from_the_fold_button_scrolls_and_lost_focus_cancels()
     {
-        using var scene = new GameScene();
-        scene.Learn(Enumerable.Range(1, 12).Select(i => "Title " + i).ToArray());
-        scene.OpenCompendium();
+        using var scene = OpenLongList();
         RectTransform content = scene.Dialog.m_listRoot;
 
         GameObject fold = scene.FoldButton(scene.Rows[0]);

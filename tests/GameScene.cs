@@ -75,7 +75,7 @@ internal sealed class GameScene : IDisposable
             Engine.RunFrame();
     }
 
-    public string Path_(params string[] parts) => Path.Combine(new[] { Folder }.Concat(parts).ToArray());
+    public string InFolder(params string[] parts) => Path.Combine(new[] { Folder }.Concat(parts).ToArray());
 
     public void Learn(params string[] titles)
     {
@@ -136,7 +136,7 @@ internal sealed class GameScene : IDisposable
         Frame();
     }
 
-    public string LayoutFile => Path_("save", "ReferToCompendium", "layout-shared.json");
+    public string LayoutFile => InFolder("save", "ReferToCompendium", "layout-shared.json");
 
     public void Dispose()
     {

@@ -35,7 +35,7 @@ public class TranslationTests : IDisposable
     public void Language_change_relabels_the_toolbar_the_group_header_and_the_hint()
     {
         using var scene = new GameScene();
-        Write(scene.Path_("BepInEx", "config", "ReferToCompendium", "translations", "German.yml"),
+        Write(scene.InFolder("BepInEx", "config", "ReferToCompendium", "translations", "German.yml"),
             "rtc_drag_hint: Ziehen\nrtc_reset: Zurücksetzen\nrtc_collapsed_title: Gefaltet\nrtc_raven_hint: Rabe\n");
         scene.Learn("Runes");
         scene.OpenCompendium();

@@ -181,6 +181,13 @@ internal static class GameUi
         return rect;
     }
 
+    internal static void Fill(RectTransform rect)
+    {
+        rect.anchorMin = Vector2.zero;
+        rect.anchorMax = Vector2.one;
+        rect.sizeDelta = Vector2.zero;
+    }
+
     internal static RectTransform Stretch(string name, Transform parent, params Type[] components)
     {
         return Rect(name, parent, Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero, components);

@@ -18,10 +18,7 @@ public class Hud : MonoBehaviour
     private void Awake()
     {
         instance = this;
-        var rect = (RectTransform)transform;
-        rect.anchorMin = Vector2.zero;
-        rect.anchorMax = Vector2.one;
-        rect.sizeDelta = Vector2.zero;
+        GameUi.Fill((RectTransform)transform);
         RectTransform hudRoot = GameUi.Stretch("hudroot", transform);
         m_statusEffectListRoot = GameUi.Rect("StatusEffects", hudRoot, Vector2.one, Vector2.one, new Vector2(-240f, -20f), new Vector2(400f, 80f));
     }

@@ -19,10 +19,7 @@ public class InventoryGui : MonoBehaviour
     private void Awake()
     {
         instance = this;
-        var rect = (RectTransform)transform;
-        rect.anchorMin = Vector2.zero;
-        rect.anchorMax = Vector2.one;
-        rect.sizeDelta = Vector2.zero;
+        GameUi.Fill((RectTransform)transform);
 
         m_player = GameUi.Stretch("Player", transform).gameObject;
         RectTransform texts = GameUi.Rect("Texts", m_player.transform, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), new Vector2(140f, 260f), new Vector2(64f, 64f),
