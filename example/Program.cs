@@ -157,7 +157,8 @@ namespace Example
                 }
             }
             catch (Exception exception) when (exception is FormatException || exception is ArgumentException
-                || exception is KeyNotFoundException || exception is NullReferenceException || exception is InvalidCastException)
+                || exception is KeyNotFoundException || exception is NullReferenceException || exception is InvalidCastException
+                || exception is IndexOutOfRangeException)
             {
             }
             return false;
