@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using TMPro;
@@ -38,14 +37,12 @@ public class CompendiumTests
     {
         using var scene = new GameScene();
         scene.Learn("Runes", "Bees", "Trolls");
-        scene.Inventory.Show();
-        UnityEngine.EventSystems.PointerInput.Click(Utils.FindChild(scene.Inventory.transform, "Texts").gameObject);
+        scene.ClickRaven();
         Assert.All(scene.Rows, row => Assert.Null(Utils.FindChild(row.transform, "ReferToCompendium.Controls")));
 
         scene.Frame();
         Assert.All(scene.Rows, row => Assert.Equal("-", scene.Caption(scene.FoldButton(row))));
-        Assert.Equal(new[] { "Drag a title to reorder it; fold it with its - button.", "Reset" },
-            Utils.FindChild(scene.Dialog.transform, "ReferToCompendium.Toolbar").GetComponentsInChildren<TMP_Text>().Select(text => text.text));
+        Assert.Equal(new[] { "Drag a title to reorder it; fold it with its - button.", "Reset" }, scene.ToolbarCaptions);
 
         scene.Drag(0, 4);
         scene.Click(scene.FoldButton(scene.Rows[4]));
@@ -68,8 +65,7 @@ public class CompendiumTests
         PointerEventData data = scene.DragStart(1, 3);
         Assert.True(Utils.FindChild(content, "ReferToCompendium.DropLine").gameObject.activeInHierarchy);
         Assert.Equal("Logs", Utils.FindChild(scene.Dialog.transform, "ReferToCompendium.DraggedTitle").GetComponentInChildren<TMP_Text>().text);
-        TextsDialog.TextInfo last = Traverse<List<TextsDialog.TextInfo>>(scene.Dialog, "m_texts").Last();
-        scene.Dialog.ShowText(last);
+        scene.Dialog.ShowText(scene.Texts.Last());
         Assert.Equal(0f, content.anchoredPosition.y);
 
         PointerInput.Release(data);
@@ -175,6 +171,4 @@ public class CompendiumTests
             Assert.Equal(new[] { "Bees", "Active effects", "Stats", "Runes", "Trolls", "[+] Folded titles (1)" }, restarted.Labels);
         }
     }
-
-    private static T Traverse<T>(object target, string field) => HarmonyLib.Traverse.Create(target).Field<T>(field).Value;
 }

@@ -83,14 +83,29 @@ internal sealed class GameScene : IDisposable
             Player.AddKnownText(title, "About " + title);
     }
 
-    public void OpenCompendium()
+    /// <summary>Shows the inventory and clicks the compendium button, running no frame.</summary>
+    public void ClickRaven()
     {
         Inventory.Show();
-        PointerInput.Click(Inventory.GetComponentsInChildren<Button>(true).First(button => button.name == "Texts").gameObject);
+        PointerInput.Click(Utils.FindChild(Inventory.transform, "Texts").gameObject);
+    }
+
+    public void OpenCompendium()
+    {
+        ClickRaven();
         Frame(2);
     }
 
     public TextsDialog Dialog => Inventory.m_textsDialog;
+
+    /// <summary>The game's own list of the dialog's texts.</summary>
+    public List<TextsDialog.TextInfo> Texts => HarmonyLib.Traverse.Create(Dialog).Field<List<TextsDialog.TextInfo>>("m_texts").Value;
+
+    /// <summary>The game's own list of the HUD's status effect rows.</summary>
+    public List<RectTransform> HudRows => HarmonyLib.Traverse.Create(Hud).Field<List<RectTransform>>("m_statusEffects").Value;
+
+    public IEnumerable<string> ToolbarCaptions =>
+        Utils.FindChild(Dialog.transform, "ReferToCompendium.Toolbar").GetComponentsInChildren<TMP_Text>().Select(text => text.text);
 
     /// <summary>The list's rows as shown, top to bottom.</summary>
     public List<GameObject> Rows => Dialog.m_listRoot.GetComponentsInChildren<Button>()

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using ReferToCompendium;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using Xunit;
 
 namespace Tests;
@@ -122,15 +121,13 @@ public class CompendiumIdTests
         scene.Localization.AddWord("inventory_logs", logsWord);
         scene.Player.AddKnownText("Runes", "first");
         scene.Player.AddKnownText("Runes", "second");
-        scene.Inventory.Show();
-        PointerInput.Click(Utils.FindChild(scene.Inventory.transform, "Texts").gameObject);
-        HarmonyLib.Traverse.Create(scene.Dialog).Field<List<TextsDialog.TextInfo>>("m_texts").Value.Add(new ModText("Runes", "mod"));
+        scene.ClickRaven();
+        scene.Texts.Add(new ModText("Runes", "mod"));
         scene.Frame(2);
         return scene;
     }
 
-    private static IEnumerable<string> Shown(GameScene scene) =>
-        HarmonyLib.Traverse.Create(scene.Dialog).Field<List<TextsDialog.TextInfo>>("m_texts").Value.Select(info => info.m_topic + "/" + info.m_text);
+    private static IEnumerable<string> Shown(GameScene scene) => scene.Texts.Select(info => info.m_topic + "/" + info.m_text);
 
     [Fact]
     public void Repeated_titles_built_in_topics_and_subclass_rows_keep_their_own_place_across_a_restart()

@@ -20,9 +20,7 @@ public class StatusEffectTests
         }).ToList();
     }
 
-    private static List<RectTransform> Rows(GameScene scene) => HarmonyLib.Traverse.Create(scene.Hud).Field<List<RectTransform>>("m_statusEffects").Value;
-
-    private static IEnumerable<string> Names(GameScene scene) => Rows(scene).Select(row => row.Find("Name").GetComponent<TMP_Text>().text);
+    private static IEnumerable<string> Names(GameScene scene) => scene.HudRows.Select(row => row.Find("Name").GetComponent<TMP_Text>().text);
 
     private static Vector2 UpperRight(RectTransform row) => row.TransformPoint(new Vector3(row.rect.xMax, row.rect.yMax));
 
@@ -74,18 +72,18 @@ public class StatusEffectTests
         using var scene = new GameScene("[Status effects]\nSingle column = false\nPosition = -100, -300\nScale = 1.25\nRow spacing = 50\n");
         List<StatusEffect> effects = Effects(scene, "Rested", "Wet");
         scene.Hud.UpdateStatusEffects(effects);
-        string[] native = Rows(scene).Select(Look).ToArray();
+        string[] native = scene.HudRows.Select(Look).ToArray();
 
         scene.Plugin.Config["Status effects", "Single column"].SetSerializedValue("true");
         scene.Hud.UpdateStatusEffects(effects);
-        Assert.All(Rows(scene), row => Assert.Equal("ReferToCompendium.StatusEffectColumn", row.parent.name));
-        Assert.Equal(new Vector2(1820f, 780f), UpperRight(Rows(scene)[0]));
-        Assert.Equal(new Vector2(1820f, 730f), UpperRight(Rows(scene)[1]));
-        Assert.Equal(1.25f, Rows(scene)[1].localScale.x);
+        Assert.All(scene.HudRows, row => Assert.Equal("ReferToCompendium.StatusEffectColumn", row.parent.name));
+        Assert.Equal(new Vector2(1820f, 780f), UpperRight(scene.HudRows[0]));
+        Assert.Equal(new Vector2(1820f, 730f), UpperRight(scene.HudRows[1]));
+        Assert.Equal(1.25f, scene.HudRows[1].localScale.x);
 
         scene.Plugin.Config["Status effects", "Single column"].SetSerializedValue("false");
         scene.Hud.UpdateStatusEffects(effects);
-        Assert.Equal(native, Rows(scene).Select(Look));
+        Assert.Equal(native, scene.HudRows.Select(Look));
     }
 
     [Fact]
@@ -94,27 +92,27 @@ public class StatusEffectTests
         using var scene = new GameScene("[Status effects]\nSingle column = false\n");
         List<StatusEffect> effects = Effects(scene, "Rested", "Wet", "Cold");
         scene.Hud.UpdateStatusEffects(effects);
-        string[] native = Rows(scene).Select(Look).ToArray();
+        string[] native = scene.HudRows.Select(Look).ToArray();
         scene.Plugin.Config["Status effects", "Single column"].SetSerializedValue("true");
         scene.Hud.UpdateStatusEffects(effects);
 
         Transform nativeRoot = scene.Hud.m_statusEffectListRoot;
-        Rows(scene)[1].SetParent(nativeRoot.parent, false);
+        scene.HudRows[1].SetParent(nativeRoot.parent, false);
         scene.Hud.UpdateStatusEffects(effects);
         Assert.Contains("Status effect column left to the original UI: A status effect row was replaced or moved", scene.Log.ToString());
-        Assert.Equal(new[] { native[0], native[2] }, new[] { Look(Rows(scene)[0]), Look(Rows(scene)[2]) });
+        Assert.Equal(new[] { native[0], native[2] }, new[] { Look(scene.HudRows[0]), Look(scene.HudRows[2]) });
 
-        Rows(scene)[1].SetParent(nativeRoot, false);
-        Rows(scene)[1].SetSiblingIndex(1);
+        scene.HudRows[1].SetParent(nativeRoot, false);
+        scene.HudRows[1].SetSiblingIndex(1);
         scene.Hud.UpdateStatusEffects(effects);
-        Assert.Equal("StatusEffects", Rows(scene)[1].parent.name);
+        Assert.Equal("StatusEffects", scene.HudRows[1].parent.name);
         scene.Plugin.Config["Status effects", "Single column"].SetSerializedValue("false");
         scene.Hud.UpdateStatusEffects(effects);
         scene.Plugin.Config["Status effects", "Single column"].SetSerializedValue("true");
         scene.Hud.UpdateStatusEffects(effects);
-        Assert.All(Rows(scene), row => Assert.Equal("ReferToCompendium.StatusEffectColumn", row.parent.name));
+        Assert.All(scene.HudRows, row => Assert.Equal("ReferToCompendium.StatusEffectColumn", row.parent.name));
 
-        RectTransform kept = Rows(scene)[0];
+        RectTransform kept = scene.HudRows[0];
         Object.Destroy(scene.Hud.gameObject);
         scene.Frame();
         Assert.Equal("StatusEffects", kept.parent.name);

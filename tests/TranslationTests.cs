@@ -43,8 +43,7 @@ public class TranslationTests : IDisposable
 
         scene.Localization.SetLanguage("German");
         scene.Frame();
-        Assert.Equal(new[] { "Ziehen", "Zurücksetzen" },
-            Utils.FindChild(scene.Dialog.transform, "ReferToCompendium.Toolbar").GetComponentsInChildren<TMP_Text>().Select(text => text.text));
+        Assert.Equal(new[] { "Ziehen", "Zurücksetzen" }, scene.ToolbarCaptions);
         Assert.Equal("[+] Gefaltet (1)", scene.Labels.Last());
         scene.Dialog.gameObject.SetActive(false);
         scene.Frame();

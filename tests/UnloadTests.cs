@@ -17,7 +17,7 @@ public class UnloadTests
         scene.Localization.AddWord("se_wet", "Wet");
         var effects = new List<StatusEffect> { new StatusEffect { name = "Wet(Clone)", m_name = "$se_wet" } };
         scene.Hud.UpdateStatusEffects(effects);
-        RectTransform row = Traverse.Create(scene.Hud).Field<List<RectTransform>>("m_statusEffects").Value[0];
+        RectTransform row = scene.HudRows[0];
         scene.OpenCompendium();
         scene.Drag(0, 2);
         scene.Click(scene.FoldButton(scene.Rows[0]));
@@ -31,7 +31,7 @@ public class UnloadTests
         Assert.Null(Utils.FindChild(scene.Canvas.transform, "ReferToCompendium.RavenHint"));
         Assert.Equal("StatusEffects", row.parent.name);
         Assert.Equal(new Vector2(0f, 0f), row.anchoredPosition);
-        List<TextsDialog.TextInfo> texts = Traverse.Create(scene.Dialog).Field<List<TextsDialog.TextInfo>>("m_texts").Value;
+        List<TextsDialog.TextInfo> texts = scene.Texts;
         Assert.Equal(new[] { "Active effects", "Logs", "Stats", "Runes", "Bees" }, texts.Select(info => info.m_topic));
         Assert.Equal(new[] { 0f, -40f, -80f, -120f, -160f }, texts.Select(info => ((RectTransform)info.m_listElement.transform).anchoredPosition.y));
         Assert.All(texts, info => Assert.True(info.m_listElement.activeSelf));
