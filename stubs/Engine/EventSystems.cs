@@ -118,7 +118,7 @@ namespace UnityEngine.EventSystems
 
         private static T[] Handlers<T>(GameObject target)
         {
-            return target._components.Where(item => !item._destroyed && (!(item is Behaviour behaviour) || behaviour._live)).OfType<T>().ToArray();
+            return target.Live<T>().Where(handler => !(handler is Behaviour behaviour) || behaviour._live).ToArray();
         }
 
         private static void Execute<T>(GameObject target, Action<T> call)

@@ -52,7 +52,7 @@ namespace UnityEngine
         {
             var map = new Dictionary<object, object>();
             GameObject copy = Engine.CloneTree(original, map);
-            foreach (var pair in map.ToArray())
+            foreach (var pair in map)
             {
                 if (pair.Key is Component source)
                     Engine.CopyFields(source, (Component)pair.Value, map);
@@ -127,9 +127,15 @@ namespace UnityEngine
             _components.Add(component);
         }
 
+        /// <summary>The components not yet destroyed that are a T.</summary>
+        internal IEnumerable<T> Live<T>()
+        {
+            return _components.Where(item => !item._destroyed).OfType<T>();
+        }
+
         public T GetComponent<T>()
         {
-            return _components.Where(item => !item._destroyed).OfType<T>().FirstOrDefault();
+            return Live<T>().FirstOrDefault();
         }
 
         public T GetComponentInChildren<T>(bool includeInactive = false)
@@ -148,7 +154,7 @@ namespace UnityEngine
         {
             if (!includeInactive && !node.gameObject.activeInHierarchy)
                 return;
-            found.AddRange(node.gameObject._components.Where(item => !item._destroyed).OfType<T>());
+            found.AddRange(node.gameObject.Live<T>());
             foreach (Transform child in node._children.ToArray())
                 Collect(child, includeInactive, found);
         }
@@ -164,7 +170,7 @@ namespace UnityEngine
             for (Transform node = transform; node != null; node = node.parent)
             {
                 if (includeInactive || node.gameObject.activeInHierarchy)
-                    found.AddRange(node.gameObject._components.Where(item => !item._destroyed).OfType<T>());
+                    found.AddRange(node.gameObject.Live<T>());
             }
             return found.ToArray();
         }

@@ -29,7 +29,7 @@ namespace UnityEngine
 
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
-            Vector3 world = TransformPoint(Vector3.zero);
+            Vector3 world = worldPositionStays ? TransformPoint(Vector3.zero) : Vector3.zero;
             if (_parent is object)
                 _parent._children.Remove(this);
             _parent = newParent;
