@@ -109,16 +109,16 @@ namespace Example
                         _inventory.Hide();
                         return true;
                     case "compendium" when words.Length == 1:
-                        PointerInput.Click(Find(_inventory.transform, "Texts"));
+                        PointerInput.Click(Utils.FindChild(_inventory.transform, "Texts").gameObject);
                         return true;
                     case "select" when words.Length == 2:
-                        PointerInput.Click(Find(rows[int.Parse(words[1]) - 1].transform, "name"));
+                        PointerInput.Click(Utils.FindChild(rows[int.Parse(words[1]) - 1].transform, "name").gameObject);
                         return true;
                     case "fold" when words.Length == 2:
-                        PointerInput.Click(Find(rows[int.Parse(words[1]) - 1].transform, "ReferToCompendium.CollapseRestore"));
+                        PointerInput.Click(Utils.FindChild(rows[int.Parse(words[1]) - 1].transform, "ReferToCompendium.CollapseRestore").gameObject);
                         return true;
                     case "header" when words.Length == 1:
-                        PointerInput.Click(Find(_inventory.m_textsDialog.m_listRoot, "ReferToCompendium.CollapsedGroup"));
+                        PointerInput.Click(Utils.FindChild(_inventory.m_textsDialog.m_listRoot, "ReferToCompendium.CollapsedGroup").gameObject);
                         return true;
                     case "gamepad-a" when words.Length == 1:
                         ZInput.PressButton("JoyButtonA");
@@ -127,7 +127,7 @@ namespace Example
                         Drag(rows[int.Parse(words[1]) - 1], rows[int.Parse(words[2]) - 1], int.Parse(words[2]) > int.Parse(words[1]));
                         return true;
                     case "reset" when words.Length == 1:
-                        PointerInput.Click(Find(_inventory.m_textsDialog.transform, "ReferToCompendium.Reset"));
+                        PointerInput.Click(Utils.FindChild(_inventory.m_textsDialog.transform, "ReferToCompendium.Reset").gameObject);
                         return true;
                     case "refill" when words.Length == 1:
                         _inventory.m_textsDialog.FillTextList();
@@ -186,16 +186,11 @@ namespace Example
         /// <summary>Presses on the title, drags just past the target's middle on the far side, holds, releases.</summary>
         private static void Drag(GameObject from, GameObject to, bool down)
         {
-            GameObject title = Find(from.transform, "name");
+            GameObject title = Utils.FindChild(from.transform, "name").gameObject;
             PointerEventData data = PointerInput.Press(title, Centre(title));
             PointerInput.Move(data, Centre(to) + new Vector2(0f, down ? -8f : 8f));
             Frames(1);
             PointerInput.Release(data);
-        }
-
-        private static GameObject Find(Transform root, string name)
-        {
-            return root.GetComponentsInChildren<Transform>(true).First(item => item.name == name).gameObject;
         }
 
         private static Vector2 Centre(GameObject target)
