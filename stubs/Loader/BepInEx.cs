@@ -85,10 +85,11 @@ namespace BepInEx.Configuration
             foreach (string rawLine in File.ReadAllLines(configPath))
             {
                 string line = rawLine.Trim();
+                int equals = line.IndexOf('=');
                 if (line.StartsWith("[", StringComparison.Ordinal) && line.EndsWith("]", StringComparison.Ordinal))
                     section = line.Substring(1, line.Length - 2).Trim();
-                else if (!line.StartsWith("#", StringComparison.Ordinal) && line.IndexOf('=') > 0)
-                    _saved[section + "/" + line.Substring(0, line.IndexOf('=')).Trim()] = line.Substring(line.IndexOf('=') + 1).Trim();
+                else if (!line.StartsWith("#", StringComparison.Ordinal) && equals > 0)
+                    _saved[section + "/" + line.Substring(0, equals).Trim()] = line.Substring(equals + 1).Trim();
             }
         }
 
@@ -101,12 +102,13 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
-            if (_entries.TryGetValue(section + "/" + key, out ConfigEntryBase existing))
+            string path = section + "/" + key;
+            if (_entries.TryGetValue(path, out ConfigEntryBase existing))
                 return (ConfigEntry<T>)existing;
             var entry = new ConfigEntry<T>(defaultValue, configDescription);
-            if (_saved.TryGetValue(section + "/" + key, out string saved))
+            if (_saved.TryGetValue(path, out string saved))
                 entry.SetSerializedValue(saved);
-            _entries.Add(section + "/" + key, entry);
+            _entries.Add(path, entry);
             return entry;
         }
     }
