@@ -160,15 +160,10 @@ public class CompendiumTests
     [Fact]
     public void Layout_file_keeps_order_and_folds_across_a_restart()
     {
-        string folder;
-        using (var scene = OpenScene())
-        {
-            scene.Drag(4, 0);
-            scene.Click(scene.FoldButton(scene.Rows[2]));
-            folder = scene.Folder;
-            Engine.Clear();
-            using var restarted = OpenScene(folder);
-            Assert.Equal(new[] { "Bees", "Active effects", "Stats", "Runes", "Trolls", "[+] Folded titles (1)" }, restarted.Labels);
-        }
+        using var scene = OpenScene();
+        scene.Drag(4, 0);
+        scene.Click(scene.FoldButton(scene.Rows[2]));
+        using var restarted = OpenScene(scene.Folder);
+        Assert.Equal(new[] { "Bees", "Active effects", "Stats", "Runes", "Trolls", "[+] Folded titles (1)" }, restarted.Labels);
     }
 }

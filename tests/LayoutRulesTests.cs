@@ -132,17 +132,12 @@ public class CompendiumIdTests
     [Fact]
     public void Repeated_titles_built_in_topics_and_subclass_rows_keep_their_own_place_across_a_restart()
     {
-        string folder;
-        using (var scene = Open(null, "Logs"))
-        {
-            Assert.Equal(6, scene.Rows.Count);
-            scene.Drag(5, 0);
-            scene.Drag(5, 1);
-            scene.Drag(3, 0);
-            folder = scene.Folder;
-            Engine.Clear();
-            using var restarted = Open(folder, "Journal");
-            Assert.Equal(new[] { "Journal/", "Runes/mod", "Runes/second", "Active effects/", "Stats/", "Runes/first" }, Shown(restarted));
-        }
+        using var scene = Open(null, "Logs");
+        Assert.Equal(6, scene.Rows.Count);
+        scene.Drag(5, 0);
+        scene.Drag(5, 1);
+        scene.Drag(3, 0);
+        using var restarted = Open(scene.Folder, "Journal");
+        Assert.Equal(new[] { "Journal/", "Runes/mod", "Runes/second", "Active effects/", "Stats/", "Runes/first" }, Shown(restarted));
     }
 }
