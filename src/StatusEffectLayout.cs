@@ -299,8 +299,8 @@ internal static class StatusEffectLayout
             Place(_cooldownRect.Target, 0f, -4f, 36f, 36f);
             // When the time text is active, the name moves into the top 24 units; when it is
             // inactive, the name fills the full row height.
-            var hasImpact = _timeStyle.Target.gameObject.activeSelf;
-            Place(_nameRect.Target, 46f, hasImpact ? -1f : 0f, 204f, hasImpact ? 24f : Height);
+            var timeShown = _timeStyle.Target.gameObject.activeSelf;
+            Place(_nameRect.Target, 46f, timeShown ? -1f : 0f, 204f, timeShown ? 24f : Height);
             Place(_timeRect.Target, 46f, -25f, 204f, 18f);
             _nameStyle.Apply(18f);
             _timeStyle.Apply(14f);
