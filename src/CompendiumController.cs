@@ -132,12 +132,12 @@ namespace ReferToCompendium
                 controller.CancelDrag();
                 if (controller._guideLabel != null)
                 {
-                    controller._guideLabel.text = UiLocalization.Get("rtc_drag_hint");
+                    controller._guideLabel.text = UiLocalization.Get(UiLocalization.DragHint);
                 }
 
                 if (controller._resetLabel != null)
                 {
-                    controller._resetLabel.text = UiLocalization.Get("rtc_reset");
+                    controller._resetLabel.text = UiLocalization.Get(UiLocalization.Reset);
                 }
 
                 if (controller._collapsedHeader?.m_listElement != null)
@@ -541,7 +541,7 @@ namespace ReferToCompendium
             guideText.alignment = TextAlignmentOptions.MidlineLeft;
             guideText.color = new Color(1f, .77f, .40f, 1f);
             guideText.raycastTarget = false;
-            guideText.text = UiLocalization.Get("rtc_drag_hint");
+            guideText.text = UiLocalization.Get(UiLocalization.DragHint);
             _guideLabel = guideText;
             SetStretch(guideText.rectTransform, Vector2.zero, new Vector2(.78f, 1f));
             guideText.rectTransform.offsetMin = new Vector2(2f, 0f);
@@ -549,7 +549,7 @@ namespace ReferToCompendium
 
             // Reset clears saved order and folding for the current ids, saves, and closes the
             // group before relaying out.
-            var reset = MakeButton(rect, "Reset", UiLocalization.Get("rtc_reset"), template, () =>
+            var reset = MakeButton(rect, "Reset", UiLocalization.Get(UiLocalization.Reset), template, () =>
             {
                 Plugin.State.Reset(_entries.Select(entry => entry.Id));
                 Plugin.SaveLayout();
@@ -622,8 +622,8 @@ namespace ReferToCompendium
 
         private void UpdateHeader(int count)
         {
-            _collapsedHeader.m_topic = UiLocalization.Get("rtc_collapsed_title");
-            _collapsedHeader.m_text = UiLocalization.Get("rtc_collapsed_help");
+            _collapsedHeader.m_topic = UiLocalization.Get(UiLocalization.CollapsedTitle);
+            _collapsedHeader.m_text = UiLocalization.Get(UiLocalization.CollapsedHelp);
             var text = Utils.FindChild(_collapsedHeader.m_listElement.transform, "name", Utils.IterativeSearchType.DepthFirst)
                 .GetComponent<TMP_Text>();
             text.text = (_expanded ? "[-] " : "[+] ") + _collapsedHeader.m_topic + " (" + count + ")";

@@ -85,7 +85,7 @@ namespace ReferToCompendium
 
             try
             {
-                string hint = string.IsNullOrWhiteSpace(_hintText.Value) ? UiLocalization.Get("rtc_raven_hint") : _hintText.Value;
+                string hint = string.IsNullOrWhiteSpace(_hintText.Value) ? UiLocalization.Get(UiLocalization.RavenHint) : _hintText.Value;
                 RavenHint.Tick(_showHint.Value, hint);
             }
             catch (System.Exception exception)
