@@ -278,8 +278,7 @@ namespace ReferToCompendium
                 var key = baseKey.Length.ToString(CultureInfo.InvariantCulture) + ":" + baseKey
                     + ":" + occurrence.ToString(CultureInfo.InvariantCulture);
                 EnsureRow(info);
-                var entry = new Entry(key, info);
-                _entries.Add(entry);
+                _entries.Add(new Entry(key, info));
                 if (info.m_selected != null && info.m_selected.activeSelf)
                 {
                     _selection = info;
@@ -827,8 +826,7 @@ namespace ReferToCompendium
                 return false;
             }
 
-            var scroll = _listScroll;
-            _dragViewport = scroll.viewport != null ? scroll.viewport : (RectTransform)scroll.transform;
+            _dragViewport = _listScroll.viewport != null ? _listScroll.viewport : (RectTransform)_listScroll.transform;
             var collapsed = Plugin.State.IsCollapsed(entry.Id);
             _dragGroup.AddRange(_entries.Where(item => item.Info.m_listElement.activeInHierarchy
                     && Plugin.State.IsCollapsed(item.Id) == collapsed)
@@ -848,7 +846,7 @@ namespace ReferToCompendium
             _dragTarget = _dragSource;
             // Stopping the scroll inertia keeps the list still under the pointer when the drag
             // starts.
-            scroll.StopMovement();
+            _listScroll.StopMovement();
             // Prevent Unity from completing the press as a title click/double-click.
             data.eligibleForClick = false;
 
@@ -898,8 +896,7 @@ namespace ReferToCompendium
                 return;
             }
 
-            var scroll = _listScroll;
-            scroll.StopMovement();
+            _listScroll.StopMovement();
             if (autoScroll)
             {
                 var viewRect = _dragViewport.rect;
@@ -917,7 +914,7 @@ namespace ReferToCompendium
                 {
                     // Moves about 8 rows per second at full speed; the frame time is capped at
                     // 0.05 s so a slow frame does not jump far.
-                    scroll.verticalNormalizedPosition = Mathf.Clamp01(scroll.verticalNormalizedPosition
+                    _listScroll.verticalNormalizedPosition = Mathf.Clamp01(_listScroll.verticalNormalizedPosition
                         + scrollDirection * RowHeight * 8f * Mathf.Min(Time.unscaledDeltaTime, .05f)
                         / scrollableHeight);
                 }

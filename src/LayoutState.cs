@@ -66,7 +66,7 @@ namespace ReferToCompendium
                     group.Add(i);
                 }
 
-                int position = group.FindIndex(delegate(int index) { return order[index] == id; });
+                int position = group.FindIndex(index => order[index] == id);
                 if (position < 0)
                     return false;
 

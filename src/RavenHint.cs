@@ -143,8 +143,7 @@ namespace ReferToCompendium
         /// </summary>
         private static Button FindRaven(InventoryGui inventory)
         {
-            Button[] buttons = inventory.GetComponentsInChildren<Button>(true);
-            foreach (Button button in buttons)
+            foreach (Button button in inventory.GetComponentsInChildren<Button>(true))
             {
                 for (int i = 0; i < button.onClick.GetPersistentEventCount(); i++)
                 {
@@ -335,7 +334,7 @@ namespace ReferToCompendium
                 0f);
             // Converting from button space to layer space lets positions be compared with the
             // layer rect.
-            return (Vector2)_layer.InverseTransformPoint(target.TransformPoint(biasedPoint));
+            return _layer.InverseTransformPoint(target.TransformPoint(biasedPoint));
         }
 
         private static void UpdateLayout(string text, Vector2 beak)

@@ -87,8 +87,7 @@ namespace ReferToCompendium
 
         private static void HiddenEffectsChanged(object sender, EventArgs args)
         {
-            string value = _hiddenEffects?.Value;
-            _rules = new StatusEffectFilterRules(value);
+            _rules = new StatusEffectFilterRules(_hiddenEffects?.Value);
         }
 
         [HarmonyAfter("Azumatt.StatusEffectFilter")]
